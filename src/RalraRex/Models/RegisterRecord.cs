@@ -278,7 +278,7 @@ namespace RalraRex.Models
         {
             byte[] bytesCommand = PrepareCommandGetValue(smdev.ModbusAddress);
             (SmResult _res, byte[] bytesresp) = await smdev.CommComtext.WriteGetResponse(bytesCommand, ct);
-            if (_res == SmResult.SUCCESS)
+            if (_res == SmResult.RESULT_OK)
             {
                 ValueLastRead = new byte[GetRegisterCountToRead() * 2];
                 Array.Copy(bytesresp, 5, ValueLastRead, 0, ValueLastRead.Length);

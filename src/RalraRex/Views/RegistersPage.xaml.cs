@@ -92,9 +92,9 @@ namespace RalraRex.Views
 
                         if (cqWrRequest.Count == 0)
                         {
-                            eSMResponse resp = await m_ListRR[n].ReadValueFromDevice(SMDevice.LastConnectedDevice, ct);
+                            SmResult resp = await m_ListRR[n].ReadValueFromDevice(SMDevice.LastConnectedDevice, ct);
 
-                            if (resp == eSMResponse.RSP_OK)
+                            if (resp == SmResult.RESULT_OK)
                             {
                                 try { AssignValueInGrid(n); }
                                 catch (Exception) { }

@@ -148,7 +148,7 @@ namespace RalraRex.Models
 
             return result;
         }
-        async Task<(SmResult smr, byte[] bytesResponse)> ICommInterface.WriteGetResponse(byte[] bytesWr, CancellationToken ctWrite)
+        async Task<(SmResult, byte[])> ICommInterface.WriteGetResponse(byte[] bytesWr, CancellationToken ctWrite)
         {
             SmResult smr = SmResult.RESULT_ERROR;
             byte[] bytesResponse = null;

@@ -153,7 +153,7 @@ namespace RalraRex.Views
                 // Get MODBUS address
                 byte[] txdata = TXPacketUtil.GetBytes_GetModbusAddresses();
                 (SmResult tRes, byte[] trxArray) = await SMDevice.LastConnectedDevice.CommComtext.WriteGetResponse(txdata, ct);
-                if (tRes == SmResult.Ok)
+                if (tRes == SmResult.RESULT_OK)
                 {
                     byte bAddress = SMDevice.GetFirstValidAddress(trxArray, 2, trxArray.Length - 1);
                     SMDevice.LastConnectedDevice.ModbusAddress = bAddress;
@@ -165,7 +165,7 @@ namespace RalraRex.Views
                 }
 
                 (SmResult hRes, UInt16 u16FwRev) = await SMDevice.LastConnectedDevice.Get16(2);
-                if (hRes == SmResult.Ok)
+                if (hRes == SmResult.RESULT_OK)
                 {
                     byte MajorVer, MinorVer;
                     MajorVer = (byte)(u16FwRev >> 8);
@@ -174,7 +174,7 @@ namespace RalraRex.Views
                 }
 
                 (SmResult mRes, string strModelName) = await SMDevice.LastConnectedDevice.GetString(10);
-                if (mRes == SmResult.Ok)
+                if (mRes == SmResult.RESULT_OK)
                 {
                     UpdateFwRevModelName(strFwRev, strModelName);
                 }
