@@ -31,7 +31,7 @@ namespace RalraRex.Models
                 if (calcCRC16 == rxCRC)
                 {
                     DevAddress = bytesBLEFrame[2];
-                    RegCount = bytesBLEFrame[4];
+                    RegCount = (byte)(bytesBLEFrame[4] / 2);
                     RegValues = new UInt16[RegCount * 2];
                     for (int i = 0; i < RegCount; i++)
                         RegValues[i] = BinUtils.ByteArray_To_UINT16(bytesBLEFrame, 5 + i * 2, EnSerialByteOrder.MSB_FIRST);
