@@ -102,13 +102,17 @@ static IEnumerable<View> Views(View view)
     if (view == null || !view.IsVisible)
         yield break;
     yield return view;
-    var children = view is ScrollView scroll ? new[] { scroll.Content }
+    foreach (var child in Children(view).ToList())
+        foreach (var descendant in Views(child))
+            yield return descendant;
+}
+
+static IEnumerable<View> Children(View view)
+{
+    return view is ScrollView scroll ? new[] { scroll.Content }
         : view is StackLayout stack ? stack.Children
         : view is Grid grid ? grid.Children
         : Enumerable.Empty<View>();
-    foreach (var child in children.ToList())
-        foreach (var descendant in Views(child))
-            yield return descendant;
 }
 
 static object Named(Page page, string name)
@@ -133,10 +137,8 @@ static void Print(View view, Dictionary<object, string> names)
     if (view is Grid grid)
         foreach (var row in grid.Children.Where(c => c.IsVisible).GroupBy(Grid.GetRow).OrderBy(r => r.Key))
             Console.WriteLine(string.Join(" | ", row.OrderBy(Grid.GetColumn).Select(c => Cell(c, names))));
-    else if (view is ScrollView scroll)
-        Print(scroll.Content, names);
-    else if (view is StackLayout stack)
-        foreach (var child in stack.Children)
+    else if (view is Layout)
+        foreach (var child in Children(view))
             Print(child, names);
     else if (Cell(view, names) != "")
         Console.WriteLine(Cell(view, names));
