@@ -374,7 +374,7 @@ namespace RalraRex.Models
             homeConfig = (ushort)((uint)condition | (uint)(direction << 6) | (uint)(polarity << 7) | (uint)(filter << 8) | (uint)(speed << 12));
             try
             {
-                error = await Set16(480, (ushort)homeConfig);
+                error = await Set16(480 + nr, (ushort)homeConfig);
             }
             catch (Exception ex)
             {

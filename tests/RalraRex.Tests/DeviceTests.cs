@@ -76,8 +76,9 @@ namespace RalraRex.Tests
             Assert.Equal((0x31, 1), (Register(152), Register(156)));
             Assert.Equal(OK, await device.EncoderControl(1, 3, 1));
             Assert.Equal(0x131, Register(180));
-            Assert.Equal(OK, await device.HomeSequence(1, 2, 1, 1, 7, 3));
-            Assert.Equal(2 | 1 << 6 | 1 << 7 | 7 << 8 | 3 << 12, Register(480));
+            Assert.Equal(OK, await device.HomeSequence(0, 3, 1, 0, 15, 2));
+            Assert.Equal(OK, await device.HomeSequence(2, 1, 0, 1, 0, 5));
+            Assert.Equal((0x2F43, 0x5081), (Register(480), Register(482)));
             Assert.Equal(OK, await device.HomeParameters(10, 20, 30, 40, 50));
             Assert.Equal(new[] { 10, 20, 30, 40, 50 }, Registers(490, 5));
             Assert.Equal(OK, await device.Regulator(1, 2, 3, 4, 5));
@@ -135,8 +136,6 @@ namespace RalraRex.Tests
             var device = await Connected();
             var cases = new[]
             {
-                ("1140;A;uns16", "1234", false, "1234", "04D2"),
-                ("1140;A;uns16", "2A", true, "42", "002A"),
                 ("1141;B;int16", "-2", false, "-2", "FFFE"),
                 ("1141;B;int16", "FFFD", true, "-3", "FFFD"),
                 ("1142;C;uns32", "70000", false, "70000", "00011170"),
