@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,6 +24,12 @@ namespace RalraRex.Tests
         }
 
         static int Register(int number) => Phone.Register("SM-API", number);
+
+        static async Task<T> Within<T>(Task<T> task)
+        {
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(5000)));
+            return await task;
+        }
 
         [Fact]
         public async Task ReadsAndWritesTypedRegisters()
@@ -63,6 +70,12 @@ namespace RalraRex.Tests
             await device.CommComtext.Disconnect();
             Assert.Equal(SmResult.RESULT_NOT_OPEN, (await device.Get16(2)).Item1);
             Assert.Equal(SmResult.RESULT_NOT_OPEN, await device.Set16(1130, 1));
+
+            var record = new RegisterRecord(0, "2;REG_VER_FIRMWARE;uns16"); // the motor no longer answers
+            Assert.Equal(SmResult.RESULT_BLE_RX_TIMEOUT, await Within(record.ReadValueFromDevice(device, new CancellationTokenSource(300).Token)));
+            ICommInterface unopened = new CommBLE(Guid.Empty, Motor("SM-API")); // the send throws
+            var (sent, _) = await Within(unopened.WriteGetResponse(TXPacketUtil.GetBytes_GetModbusAddresses(), new CancellationTokenSource(300).Token));
+            Assert.Equal(SmResult.RESULT_BLE_TX_TIMEOUT, sent);
         }
 
         [Fact]

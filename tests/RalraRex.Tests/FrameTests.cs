@@ -23,7 +23,7 @@ namespace RalraRex.Tests
         }
 
         [Fact]
-        public void FrameDetectorUnescapesAFrameAcrossNotificationPieces()
+        public void FrameDetectorUnescapesAFrameAcrossNotificationPiecesAndAfterOverlongNoise()
         {
             byte[] body = { 202, 0x01, 0x10, 0x04, 0x20, 0xC8 };
             byte[] wire = TXPacketUtil.GetPacketWithEncapsulation(body);
@@ -33,6 +33,9 @@ namespace RalraRex.Tests
 
             Assert.Single(states, s => s.IsDetected);
             Assert.Equal(body, states.Last().ParsedBytes);
+
+            var afterNoise = Enumerable.Repeat((byte)0x33, FrameDetector.MAX_FRAMELEN + 50).Concat(wire).Select(detector.Detect).ToList();
+            Assert.Equal(body, afterNoise.Last().ParsedBytes);
         }
 
         [Fact]

@@ -66,6 +66,8 @@ namespace RalraRex.Models
                         break;
                 }
             }
+            else if (serialByte == SOH)//overlong frame dropped, a new one begins
+                ByteCount = 0;
             return ds;
         }
     }

@@ -144,7 +144,7 @@ namespace RalraRex.Models
             await Task.Factory.StartNew(async () =>
               {
                   result = await TXPacketUtil.TxPacketAsync(bytesWr, m_CWrite, ct);
-              }, ct, TaskCreationOptions.None, TaskScheduler.Default);
+              }, ct, TaskCreationOptions.None, TaskScheduler.Default).Unwrap();
 
             return result;
         }
@@ -165,7 +165,7 @@ namespace RalraRex.Models
                 await Task.Factory.StartNew(async () =>
                   {
                       await TXPacketUtil.TxPacketAsync(bytesWr, m_CWrite, ctWrite);
-                  }, ctWrite, TaskCreationOptions.None, TaskScheduler.Default);
+                  }, ctWrite, TaskCreationOptions.None, TaskScheduler.Default).Unwrap();
             }
             catch (Exception ex)
             {
@@ -178,9 +178,11 @@ namespace RalraRex.Models
                 {
                     nIdx = await Task.Factory.StartNew(() =>
                     {
-                        return WaitHandle.WaitAny(new AutoResetEvent[] { m_RespRxEvent });
+                        return WaitHandle.WaitAny(new WaitHandle[] { m_RespRxEvent, ctWrite.WaitHandle });
 
                     }, ctWrite, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                    if (nIdx != 0)
+                        smr = SmResult.RESULT_BLE_RX_TIMEOUT;
 
                 }
                 catch (Exception e)
