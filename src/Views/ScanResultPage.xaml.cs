@@ -18,8 +18,6 @@ namespace RalraRex.Views
         public ScanResultPage()
         {
             InitializeComponent();
-            BLECommService.Instance.OnDeviceEvent += UpdateDevicesOnGrid;
-            BLECommService.Instance.UpdateConnectionStatusEvent += StateChanged; ;
         }
 
         private async void AskPermission()
@@ -64,6 +62,8 @@ namespace RalraRex.Views
 
         protected override void OnAppearing()
         {
+            BLECommService.Instance.OnDeviceEvent += UpdateDevicesOnGrid;
+            BLECommService.Instance.UpdateConnectionStatusEvent += StateChanged; ;
             if (Device.RuntimePlatform == Device.Android)
             {
                 AskPermission();
@@ -71,6 +71,12 @@ namespace RalraRex.Views
             }
 
             Turn_BT_ON_StartScanning();
+        }
+
+        protected override void OnDisappearing()
+        {
+            BLECommService.Instance.OnDeviceEvent -= UpdateDevicesOnGrid;
+            BLECommService.Instance.UpdateConnectionStatusEvent -= StateChanged;
         }
 
         private async void Turn_BT_ON_StartScanning()
@@ -151,6 +157,7 @@ namespace RalraRex.Views
         {
             Device.BeginInvokeOnMainThread(() =>
             {
+                if (DeviceByNameExists(smd)) return;
                 gridScanDevList.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
                 Label lblNR = new Label { Text = (gridScanDevList.RowDefinitions.Count - 3).ToString(), VerticalTextAlignment = TextAlignment.Center };
@@ -201,6 +208,11 @@ namespace RalraRex.Views
                         gridScanDevList.Children.Remove(viewChild);
                     }
                     gridScanDevList.RowDefinitions.RemoveAt(row);
+                    foreach (var viewChild in gridScanDevList.Children.Where(child => Grid.GetRow(child) > row))
+                    {
+                        Grid.SetRow(viewChild, Grid.GetRow(viewChild) - 1);
+                        if (Grid.GetColumn(viewChild) == 0) ((Label)viewChild).Text = (Grid.GetRow(viewChild) - 2).ToString();
+                    }
                 }
                 catch (Exception)
                 {

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions.Contracts;
@@ -31,10 +32,16 @@ namespace RalraRex.Tests
         [Fact]
         public void DropsAGoneMotorAndScansAgainWhenBluetoothIsBackOn()
         {
+            var closed = Start();
+            Listed(closed, "SM-GONE");
+            OnMain(Current(closed).SendDisappearing); // the phone closes the app's screen and starts it anew
             var app = Start();
             Listed(app, "SM-GONE");
             Motor("SM-GONE").InRange = false;
             Until(() => !Rows(Field<Grid>(Current(app), "gridScanDevList")).Any(r => r.Contains("SM-GONE")), 20000);
+            var numbers = OnMain(() => Rows(Field<Grid>(Current(app), "gridScanDevList"))).Skip(2).Select(r => r.Split(" | ")[0]);
+            Assert.Equal(Enumerable.Range(1, numbers.Count()).Select(n => n.ToString()), numbers);
+            Assert.Contains(OnMain(() => Rows(Field<Grid>(Current(closed), "gridScanDevList"))), r => r.Contains("SM-GONE"));
 
             OnMain(() => CrossBluetoothLE.Current.State = BluetoothState.Off);
             int mark = Printed.Length;
@@ -44,6 +51,11 @@ namespace RalraRex.Tests
             Motor("SM-GONE").InRange = true;
             OnMain(() => CrossBluetoothLE.Current.State = BluetoothState.On);
             Listed(app, "SM-GONE");
+
+            OnMain(() => { Current(app).SendAppearing(); Thread.Sleep(2500); }); // the main thread busy past several scan updates
+            Listed(app, "SM-GONE");
+            var serials = OnMain(() => Field<Grid>(Current(app), "gridScanDevList").Children.OfType<Button>().Select(b => b.Text).ToList());
+            Assert.Equal(serials.Distinct(), serials);
         }
 
         [Fact]
