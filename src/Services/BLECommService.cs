@@ -136,8 +136,8 @@ namespace RalraRex.Services
                         if (device == null)
                         {
                             //Found new Device
-                            var access = result.Device.AdvertisementRecords.Where(x => x.Type == Plugin.BLE.Abstractions.AdvertisementRecordType.ManufacturerSpecificData)?.FirstOrDefault();
-                            byte[] customManufacturer = access?.Data;
+                            var manufacturerRecord = result.Device.AdvertisementRecords.Where(x => x.Type == Plugin.BLE.Abstractions.AdvertisementRecordType.ManufacturerSpecificData)?.FirstOrDefault();
+                            byte[] customManufacturer = manufacturerRecord?.Data;
 
                             Plugin.BLE.Abstractions.Contracts.IDevice bleAdpDevice = result.Device;
 

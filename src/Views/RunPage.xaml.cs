@@ -26,7 +26,7 @@ namespace RalraRex.Views
 		int cntOKRX = 0;
 
 
-		ConcurrentQueue<(RegisterRecord rr, string val, bool isEEPROM)> cqWrRequest = new ConcurrentQueue<(RegisterRecord rr, string val, bool isEEPROM)>();
+		ConcurrentQueue<(RegisterRecord rr, string val, bool isHexFormat)> cqWrRequest = new ConcurrentQueue<(RegisterRecord rr, string val, bool isHexFormat)>();
 		int[] registerNumsRd = new int[] { 202, 203, 100 };
 		Label[] lblsForRegisters;
 
@@ -219,7 +219,7 @@ namespace RalraRex.Views
 							continue;
 						if (w)
 						{
-							await d.rr.WriteValueToDevice(SMDevice.LastConnectedDevice, d.val, d.isEEPROM, ct);
+							await d.rr.WriteValueToDevice(SMDevice.LastConnectedDevice, d.val, d.isHexFormat, ct);
 						}
 					}
 
