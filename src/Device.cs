@@ -103,7 +103,7 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, 1);
+                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT16);
                 result = tupleresult.Item1;
                 byte[] arrData = tupleresult.Item2;
                 if (result == SmResult.RESULT_OK)
@@ -125,7 +125,7 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, 1);
+                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT16);
                 result = tupleresult.Item1;
                 byte[] arrData = tupleresult.Item2;
                 if (result == SmResult.RESULT_OK)
@@ -193,7 +193,7 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, 2);
+                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT32);
                 result = tupleresult.Item1;
                 byte[] arrData = tupleresult.Item2;
                 if (result == SmResult.RESULT_OK)
@@ -215,7 +215,7 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, 2);
+                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT32);
                 result = tupleresult.Item1;
                 byte[] arrData = tupleresult.Item2;
                 if (result == SmResult.RESULT_OK)
@@ -237,7 +237,7 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, 10);
+                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_STRING);
                 result = tupleresult.Item1;
                 byte[] arrData = tupleresult.Item2;
                 if (result == SmResult.RESULT_OK)
@@ -265,7 +265,7 @@ namespace RalraRex.Models
             byte[] dataArr = BinUtils.UINT16_To_ByteArray(data, EnSerialByteOrder.MSB_FIRST);
             try
             {
-                returnVal = await SendWriteCmdGetResponse(reg, 1, dataArr);
+                returnVal = await SendWriteCmdGetResponse(reg, SMDataType.REG_CNT_INT16, dataArr);
             }
             catch(Exception ex)
             {
@@ -281,7 +281,7 @@ namespace RalraRex.Models
             byte[] dataArr = BinUtils.UINT32_To_ByteArray(data, EnSerialByteOrder.MSB_FIRST);
             try
             {
-                error = await SendWriteCmdGetResponse(reg, 2, dataArr);
+                error = await SendWriteCmdGetResponse(reg, SMDataType.REG_CNT_INT32, dataArr);
             }
             catch(Exception ex)
             {
@@ -307,7 +307,7 @@ namespace RalraRex.Models
             arrData = RXPacketUtil.FlipByteArrayEvenOddIndexes(arrDataTemp);
             try
             {
-                error = await SendWriteCmdGetResponse(reg, 10, arrData);
+                error = await SendWriteCmdGetResponse(reg, SMDataType.REG_CNT_STRING, arrData);
             }
             catch(Exception ex)
             {
@@ -326,7 +326,7 @@ namespace RalraRex.Models
             SmResult error;
             try
             {
-                error = await Set16(150 + nr, (ushort)settings);
+                error = await Set16((int)Registers.REG_OUTPUT_CONTROL1 + nr, (ushort)settings);
             }
             catch(Exception ex)
             {
@@ -340,7 +340,7 @@ namespace RalraRex.Models
             SmResult error;
             try
             {
-                error = await Set16(154 + nr, (ushort)data);
+                error = await Set16((int)Registers.REG_OUTPUT1 + nr, (ushort)data);
             }
             catch (Exception ex)
             {
@@ -357,7 +357,7 @@ namespace RalraRex.Models
             encoder = (ushort)((uint)type | (uint)(filter << 4) | (uint)(direction << 8));
             try
             {
-                error = await Set16(180, (ushort)encoder);
+                error = await Set16((int)Registers.REG_ENCODER_CONTROL, encoder);
             }
             catch (Exception ex)
             {
@@ -374,7 +374,7 @@ namespace RalraRex.Models
             homeConfig = (ushort)((uint)condition | (uint)(direction << 6) | (uint)(polarity << 7) | (uint)(filter << 8) | (uint)(speed << 12));
             try
             {
-                error = await Set16(480 + nr, (ushort)homeConfig);
+                error = await Set16((int)Registers.REG_HOME_SEQ1 + nr, homeConfig);
             }
             catch (Exception ex)
             {
@@ -394,7 +394,7 @@ namespace RalraRex.Models
             arrData[4] = (ushort)(doneMode & 0xFFFF);
             try
             {
-                error = await SetMultipe16(490, arrData, arrData.Length);
+                error = await SetMultipe16((int)Registers.REG_HOME_OFFSET, arrData, arrData.Length);
             }
             catch (Exception ex)
             {
@@ -408,7 +408,7 @@ namespace RalraRex.Models
             SmResult error;
             try
             {
-                error = await Set16(400, (ushort)RegMode.Homing);
+                error = await Set16((int)Registers.REG_MODE, (ushort)RegMode.Homing);
             }
             catch (Exception ex)
             {
@@ -431,7 +431,7 @@ namespace RalraRex.Models
             arrRegulator[4] = (ushort)delay;
             try
             {
-                error = await SetMultipe16(300, arrRegulator, arrRegulator.Length);
+                error = await SetMultipe16((int)Registers.REG_REG_KP, arrRegulator, arrRegulator.Length);
             }
             catch (Exception ex)
             {
@@ -450,7 +450,7 @@ namespace RalraRex.Models
             arrFeed[1] = (ushort)inertia;
             try
             {
-                error = await SetMultipe16(305, arrFeed, arrFeed.Length);
+                error = await SetMultipe16((int)Registers.REG_REG_FRICTION, arrFeed, arrFeed.Length);
             }
             catch (Exception ex)
             {
@@ -471,7 +471,7 @@ namespace RalraRex.Models
             arrRamp[4] = (ushort)jerk;
             try
             {
-                error = await SetMultipe16(351, arrRamp, arrRamp.Length);
+                error = await SetMultipe16((int)Registers.REG_RAMP_SPEED_MAX, arrRamp, arrRamp.Length);
             }
             catch(Exception ex)
             {
@@ -485,7 +485,7 @@ namespace RalraRex.Models
             SmResult error;
             try
             {
-                error = await Set16(400, (ushort)mode);
+                error = await Set16((int)Registers.REG_MODE, (ushort)mode);
             }
             catch (Exception ex)
             {
@@ -500,7 +500,7 @@ namespace RalraRex.Models
             SmResult error;
             try
             {
-                error = await Set16(452, (ushort)source);
+                error = await Set16((int)Registers.REG_TARGET_SELECT, (ushort)source);
             }
             catch (Exception ex)
             {
@@ -515,7 +515,7 @@ namespace RalraRex.Models
             SmResult error;
             try
             {
-                error = await Set32(450, (UInt32)value);
+                error = await Set32((int)Registers.REG_TARGET_INPUT, (UInt32)value);
             }
             catch (Exception ex)
             {
@@ -547,7 +547,7 @@ namespace RalraRex.Models
             arrData[8] = (ushort)filter;
             try
             {
-                error = await SetMultipe16(453, arrData, arrData.Length);
+                error = await SetMultipe16((int)Registers.REG_TARGET_MUL, arrData, arrData.Length);
             }
             catch (Exception ex)
             {
@@ -565,7 +565,7 @@ namespace RalraRex.Models
         {
             // get sm event configuration register to update with type, filter and operation, as this might have been partially configured already
             SmResult error;
-            var tuplevalues = await Get16(680 + nr);
+            var tuplevalues = await Get16((int)Registers.REG_EVENT1_CONTROL + nr);
             error = tuplevalues.Item1;
             ushort data = tuplevalues.Item2;
             if (error == SmResult.RESULT_OK)
@@ -574,11 +574,11 @@ namespace RalraRex.Models
                 // clear trigger type, filter and operation only
                 data &= 0xF000;
                 data |= (ushort)((uint)operation | (uint)(filter << 4) | (uint)(type << 8));
-                error = await Set16(680 + nr, data);
+                error = await Set16((int)Registers.REG_EVENT1_CONTROL + nr, data);
 
                 // set register and register literal that the trigger observes (measured value or constant value)
-                error |= await Set16(700 + nr, (ushort)reg);
-                error |= await Set16(720 + nr, (ushort)lit);
+                error |= await Set16((int)Registers.REG_EVENT1_TRGREG + nr, (ushort)reg);
+                error |= await Set16((int)Registers.REG_EVENT1_TRGDATA + nr, (ushort)lit);
             }
             return error;
         }
@@ -587,7 +587,7 @@ namespace RalraRex.Models
         {
             // get sm event configuration register to update with type, filter and operation, as this might have been partially configured already
             SmResult error;
-            var tuplevalues = await Get16(680 + nr);
+            var tuplevalues = await Get16((int)Registers.REG_EVENT1_CONTROL + nr);
             error = tuplevalues.Item1;
             ushort data = tuplevalues.Item2;
             if (error == SmResult.RESULT_OK)
@@ -596,12 +596,12 @@ namespace RalraRex.Models
                 // clear action operation only
                 data &= 0x0FFF;
                 data |= (ushort)(operation << 12);
-                error = await Set16(680 + nr, data);
+                error = await Set16((int)Registers.REG_EVENT1_CONTROL + nr, data);
 
                 // set the register as counter (or destination of operation), the register or constant literal (source of operation) and the destination register (for some operations)
-                error |= await Set16(740 + nr, (ushort)reg);
-                error |= await Set16(760 + nr, (ushort)lit);
-                error |= await Set16(780 + nr, (ushort)dest);
+                error |= await Set16((int)Registers.REG_EVENT1_SRCREG + nr, (ushort)reg);
+                error |= await Set16((int)Registers.REG_EVENT1_SRCDATA + nr, (ushort)lit);
+                error |= await Set16((int)Registers.REG_EVENT1_DSTREG + nr, (ushort)dest);
             }
             return error;
         }
@@ -624,7 +624,7 @@ namespace RalraRex.Models
             arrConfig[6] = (ushort)(ch4 & 0xFFFF);
             try
             {
-                error = await SetMultipe16(902, arrConfig, arrConfig.Length);
+                error = await SetMultipe16((int)Registers.REG_REC_PERIOD, arrConfig, arrConfig.Length);
             }
             catch (Exception ex)
             {
@@ -637,17 +637,17 @@ namespace RalraRex.Models
         public async Task<SmResult> RecStart(int mode, int trigger)
         {
             // set the recording trigger source, ie. the external trigger for start
-            SmResult error = await Set16(901, (ushort)(trigger & 0xFFFF));
+            SmResult error = await Set16((int)Registers.REG_REC_TRIGGER, (ushort)(trigger & 0xFFFF));
 
             // set the recording run mode (if enabled) to start the measurement instantly or wait for trigger (if enabled)
-            error |= await Set16(900, (ushort)(mode & 0xFFFF));
+            error |= await Set16((int)Registers.REG_REC_STATE, (ushort)(mode & 0xFFFF));
             return error;
         }
 
         public async Task<(SmResult, UInt16)> RecStatus()
         {
             // get the measurement status and the actual sample count of measured data
-            var tuplevalues =  await Get16(900);
+            var tuplevalues =  await Get16((int)Registers.REG_REC_STATE);
             SmResult error = tuplevalues.Item1;
             ushort status = tuplevalues.Item2;
             return (error, status);
@@ -660,7 +660,7 @@ namespace RalraRex.Models
             for (int i = 0; i < 25; i++)
             {
                 // get measured data values of the selected channel, 20 values per read
-                var tupleresult = await GetMultipe16(1000 + (channel * 1000) + (i * 20), 20);
+                var tupleresult = await GetMultipe16((int)Registers.REG_REC_MEM_CH1 + (channel * 1000) + (i * 20), 20);
                 SmResult res1 = tupleresult.Item1;
                 ushort[]  arrDataTemp  = tupleresult.Item2;
                 error |= res1;

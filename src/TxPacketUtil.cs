@@ -47,20 +47,20 @@ namespace RalraRex.Models
             var sendbytes = new List<byte> {};
 
             // Header
-            sendbytes.Add((byte)0x01);
+            sendbytes.Add(FrameDetector.SOH);
 
             // Data        
             for (int i = 0; i < bytes.Length; i++)
             {
-                if (bytes[i] == 0x01 || bytes[i] == 0x04 || bytes[i] == 0x10)
+                if (bytes[i] == FrameDetector.SOH || bytes[i] == FrameDetector.EOT || bytes[i] == FrameDetector.DLE)
                 {
-                    sendbytes.Add((byte)0x10);
+                    sendbytes.Add(FrameDetector.DLE);
                 }
                 sendbytes.Add(bytes[i]);
             }
 
             // Footer
-            sendbytes.Add((byte)0x04);
+            sendbytes.Add(FrameDetector.EOT);
 
             return sendbytes.ToArray();
         }
@@ -80,7 +80,7 @@ namespace RalraRex.Models
             bytesCmd[0] = (byte)EnMsgIDs_Cmds.MsgID_ReadModbusRegs.getValue();
 
             //build helper Data
-            byte[] helperModbus = GetBytes_Helper_Modbus_RegReadWrite(modbusAdd,(byte)3,startReg, count);
+            byte[] helperModbus = GetBytes_Helper_Modbus_RegReadWrite(modbusAdd, ModbusReadRegsResponse.FUNC_CODE, startReg, count);
 
             Array.Copy(helperModbus, 0, bytesCmd, 1,helperModbus.Length);
             bytesCmd[bytesCmd.Length - 1] = TXPacketUtil.GetCheckSum(bytesCmd);
@@ -93,7 +93,7 @@ namespace RalraRex.Models
             bytesCmd[0] = (byte)EnMsgIDs_Cmds.MsgID_WriteSingleModbusReg.getValue();
 
             //build helper Data
-            byte[] helperModbus = GetBytes_Helper_Modbus_RegReadWrite(modbusAdd, (byte)6, regAddr, regValue);
+            byte[] helperModbus = GetBytes_Helper_Modbus_RegReadWrite(modbusAdd, ModbusWriteRegResponse.FUNC_CODE, regAddr, regValue);
 
             Array.Copy(helperModbus, 0, bytesCmd, 1, helperModbus.Length);
             bytesCmd[bytesCmd.Length - 1] = TXPacketUtil.GetCheckSum(bytesCmd);

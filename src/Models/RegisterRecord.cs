@@ -45,17 +45,17 @@ namespace RalraRex.Models
             {
                 case SMDataType.UNSIGNED_16:
                 case SMDataType.SIGNED_16:
-                    cnt = 1;
+                    cnt = SMDataType.REG_CNT_INT16;
                     break;
                 case SMDataType.UNSIGNED_32:
                 case SMDataType.SIGNED_32:
-                    cnt = 2;
+                    cnt = SMDataType.REG_CNT_INT32;
                     break;
                 case SMDataType.STRING:
-                    cnt = 10;
+                    cnt = SMDataType.REG_CNT_STRING;
                     break;
                 default:
-                    cnt = 1;
+                    cnt = SMDataType.REG_CNT_INT16;
                     break;
             }
             return cnt;

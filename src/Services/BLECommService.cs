@@ -130,7 +130,7 @@ namespace RalraRex.Services
                 }
                 lock (this.m_ListDevices)
                 {
-                    if (result.Device.Name.StartsWith("S"))
+                    if (result.Device.Name.StartsWith(SMDevice.SCAN_PREFIX_TOCHECK))
                     {
                         var device = m_ListDevices.FirstOrDefault(x => x.SerialNumber == result.Device.Name);
                         if (device == null)

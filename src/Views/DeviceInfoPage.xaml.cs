@@ -164,7 +164,7 @@ namespace RalraRex.Views
                     return false;
                 }
 
-                (SmResult hRes, UInt16 u16FwRev) = await SMDevice.LastConnectedDevice.Get16(2);
+                (SmResult hRes, UInt16 u16FwRev) = await SMDevice.LastConnectedDevice.Get16((int)Registers.REG_VER_FIRMWARE);
                 if (hRes == SmResult.RESULT_OK)
                 {
                     byte MajorVer, MinorVer;
@@ -173,7 +173,7 @@ namespace RalraRex.Views
                     strFwRev = MajorVer.ToString("X") + "." + MinorVer.ToString("X");
                 }
 
-                (SmResult mRes, string strModelName) = await SMDevice.LastConnectedDevice.GetString(10);
+                (SmResult mRes, string strModelName) = await SMDevice.LastConnectedDevice.GetString((int)Registers.REG_MODEL_NAME);
                 if (mRes == SmResult.RESULT_OK)
                 {
                     UpdateFwRevModelName(strFwRev, strModelName);

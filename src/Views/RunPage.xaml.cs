@@ -27,7 +27,7 @@ namespace RalraRex.Views
 
 
 		ConcurrentQueue<(RegisterRecord rr, string val, bool isHexFormat)> cqWrRequest = new ConcurrentQueue<(RegisterRecord rr, string val, bool isHexFormat)>();
-		int[] registerNumsRd = new int[] { 202, 203, 100 };
+		int[] registerNumsRd = new int[] { (int)Registers.REG_MOTOR_SPEED, (int)Registers.REG_MOTOR_TORQUE, (int)Registers.REG_SUPPLY };
 		Label[] lblsForRegisters;
 
 

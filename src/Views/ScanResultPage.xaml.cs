@@ -183,7 +183,7 @@ namespace RalraRex.Views
         private List<string> GetAlreadyAdded()
         {
             List<string> resp = new List<string>();
-            foreach (var bt in gridScanDevList.Children.OfType<Button>().Where(c => c.Text.StartsWith("S") && Grid.GetRow(c) > 2))
+            foreach (var bt in gridScanDevList.Children.OfType<Button>().Where(c => c.Text.StartsWith(SMDevice.SCAN_PREFIX_TOCHECK) && Grid.GetRow(c) > 2))
             {
                 resp.Add(bt.Text);
             }
