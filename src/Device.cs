@@ -89,7 +89,7 @@ namespace RalraRex.Models
             {
                 if (addressesArray[i] != 0)
                 {
-                    retAdd = (byte)counter;
+                    retAdd = counter;
                     break;
                 }
                 counter++;
@@ -103,9 +103,8 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT16);
-                result = tupleresult.Item1;
-                byte[] arrData = tupleresult.Item2;
+                byte[] arrData;
+                (result, arrData) = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT16);
                 if (result == SmResult.RESULT_OK)
                 {
                     data = BinUtils.ByteArray_To_UINT16(arrData, 0, EnSerialByteOrder.MSB_FIRST);
@@ -125,9 +124,8 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT16);
-                result = tupleresult.Item1;
-                byte[] arrData = tupleresult.Item2;
+                byte[] arrData;
+                (result, arrData) = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT16);
                 if (result == SmResult.RESULT_OK)
                 {
                     data = BinUtils.ByteArray_To_INT16(arrData, 0, EnSerialByteOrder.MSB_FIRST);
@@ -147,9 +145,8 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, (UInt16)nr);
-                result = tupleresult.Item1;
-                byte[] arrData = tupleresult.Item2;
+                byte[] arrData;
+                (result, arrData) = await SendReadCmdGetResponse(reg, (UInt16)nr);
                 if (result == SmResult.RESULT_OK)
                 {
                     data = new ushort[nr];
@@ -193,9 +190,8 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT32);
-                result = tupleresult.Item1;
-                byte[] arrData = tupleresult.Item2;
+                byte[] arrData;
+                (result, arrData) = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT32);
                 if (result == SmResult.RESULT_OK)
                 {
                     data = BinUtils.ByteArray_To_UINT32(arrData, 0, EnSerialByteOrder.MSB_FIRST);
@@ -215,9 +211,8 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT32);
-                result = tupleresult.Item1;
-                byte[] arrData = tupleresult.Item2;
+                byte[] arrData;
+                (result, arrData) = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_INT32);
                 if (result == SmResult.RESULT_OK)
                 {
                     data = BinUtils.ByteArray_To_INT32(arrData, 0, EnSerialByteOrder.MSB_FIRST);
@@ -237,9 +232,8 @@ namespace RalraRex.Models
             SmResult result;
             try
             {
-                var tupleresult = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_STRING);
-                result = tupleresult.Item1;
-                byte[] arrData = tupleresult.Item2;
+                byte[] arrData;
+                (result, arrData) = await SendReadCmdGetResponse(reg, SMDataType.REG_CNT_STRING);
                 if (result == SmResult.RESULT_OK)
                 {
                     arrData = RXPacketUtil.FlipByteArrayEvenOddIndexes(arrData);
@@ -564,10 +558,7 @@ namespace RalraRex.Models
         public async Task<SmResult> SmEventTrig(int nr, int type, int filter, int operation, int reg, int lit)
         {
             // get sm event configuration register to update with type, filter and operation, as this might have been partially configured already
-            SmResult error;
-            var tuplevalues = await Get16((int)Registers.REG_EVENT1_CONTROL + nr);
-            error = tuplevalues.Item1;
-            ushort data = tuplevalues.Item2;
+            (SmResult error, ushort data) = await Get16((int)Registers.REG_EVENT1_CONTROL + nr);
             if (error == SmResult.RESULT_OK)
             {
                 // update configuration register for new trigger setting
@@ -586,10 +577,7 @@ namespace RalraRex.Models
         public async Task<SmResult> SmEventAction(int nr, int operation, int reg, int lit, int dest)
         {
             // get sm event configuration register to update with type, filter and operation, as this might have been partially configured already
-            SmResult error;
-            var tuplevalues = await Get16((int)Registers.REG_EVENT1_CONTROL + nr);
-            error = tuplevalues.Item1;
-            ushort data = tuplevalues.Item2;
+            (SmResult error, ushort data) = await Get16((int)Registers.REG_EVENT1_CONTROL + nr);
             if (error == SmResult.RESULT_OK)
             {
                 // update configuration register for the new action settings
@@ -647,9 +635,7 @@ namespace RalraRex.Models
         public async Task<(SmResult, UInt16)> RecStatus()
         {
             // get the measurement status and the actual sample count of measured data
-            var tuplevalues =  await Get16((int)Registers.REG_REC_STATE);
-            SmResult error = tuplevalues.Item1;
-            ushort status = tuplevalues.Item2;
+            (SmResult error, ushort status) = await Get16((int)Registers.REG_REC_STATE);
             return (error, status);
         }
 
@@ -660,9 +646,7 @@ namespace RalraRex.Models
             for (int i = 0; i < 25; i++)
             {
                 // get measured data values of the selected channel, 20 values per read
-                var tupleresult = await GetMultipe16((int)Registers.REG_REC_MEM_CH1 + (channel * 1000) + (i * 20), 20);
-                SmResult res1 = tupleresult.Item1;
-                ushort[]  arrDataTemp  = tupleresult.Item2;
+                (SmResult res1, ushort[] arrDataTemp) = await GetMultipe16((int)Registers.REG_REC_MEM_CH1 + (channel * 1000) + (i * 20), 20);
                 error |= res1;
 
                 if (arrDataTemp != null)
@@ -687,9 +671,7 @@ namespace RalraRex.Models
             var bytesWr = TXPacketUtil.GetBytes_ReadModBusRegisters(this.ModbusAddress, (ushort)reg, cntRegs);
             if (CommComtext.IsConnected())
             {
-                var tupleresult =  await CommComtext.WriteGetResponse(bytesWr, ct);//wait until response has been sent properly
-                SmResult resultMod = tupleresult.Item1;
-                byte[] byteResponse = tupleresult.Item2;
+                (SmResult resultMod, byte[] byteResponse) = await CommComtext.WriteGetResponse(bytesWr, ct);//wait until response has been sent properly
                 if (resultMod == SmResult.RESULT_OK)
                 {
                 	//copy relevant bytes to return data

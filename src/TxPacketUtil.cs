@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 namespace RalraRex.Models
 {
-    using System;
     using System.Linq;
     using Plugin.BLE.Abstractions.Contracts;
     using System.Threading;
@@ -23,9 +22,7 @@ namespace RalraRex.Models
                 iSum = iSum + bytes[i];
             }
 
-            var result = (byte)(iSum & 0xff);
-
-            return result;
+            return (byte)(iSum & 0xff);
         }
         public static byte GetCheckSum(byte[] bytes, int startindex, int endindex)
         {
@@ -37,9 +34,7 @@ namespace RalraRex.Models
                 iSum = iSum + bytes[i];
             }
 
-            var result = (byte)(iSum & 0xff);
-
-            return result;
+            return (byte)(iSum & 0xff);
         }
 
         public static byte[] GetPacketWithEncapsulation(byte[] bytes)
@@ -67,11 +62,8 @@ namespace RalraRex.Models
 
         public static async Task<bool> TxPacketAsync(byte[] cmdbytes, ICharacteristic c,CancellationToken ct)
         {
-            byte[] bytes = null;
-
-            bytes = GetPacketWithEncapsulation(cmdbytes);
-            var brightness = await c.WriteAsync(bytes,ct);
-            return brightness;
+            byte[] bytes = GetPacketWithEncapsulation(cmdbytes);
+            return await c.WriteAsync(bytes,ct);
         }
 
         public static byte[] GetBytes_ReadModBusRegisters(byte modbusAdd, ushort startReg, ushort count)
@@ -106,7 +98,7 @@ namespace RalraRex.Models
             bytesCmd[0] = (byte)EnMsgIDs_Cmds.MsgID_WriteMultipleModbusRegs.getValue();
 
             //build helper Data
-            byte[] helperModbus = GetBytes_Helper_Modbus_WriteMulti(modbusAdd, (byte)16, regStartAddr, byteValues);
+            byte[] helperModbus = GetBytes_Helper_Modbus_WriteMulti(modbusAdd, 16, regStartAddr, byteValues);
 
             Array.Copy(helperModbus, 0, bytesCmd, 1, helperModbus.Length);
             bytesCmd[bytesCmd.Length - 1] = TXPacketUtil.GetCheckSum(bytesCmd);

@@ -206,8 +206,7 @@ namespace RalraRex.Models
                 }
             }
 
-            var tupleResult = (smr, bytesResponse);
-            return tupleResult;
+            return (smr, bytesResponse);
         }
 
         private void OnGetNotificationFromBLE(object sender, Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs obj)

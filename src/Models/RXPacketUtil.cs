@@ -19,7 +19,7 @@ namespace RalraRex.Models
                     try
                     {
                         list.TryDequeue(out byte[] cellbytes);
-                        var bytesstr = GetBytesAsString(cellbytes);
+                        GetBytesAsString(cellbytes);
                         if (EnMsgIDs_Resps.isFrameValid(enMsgType, cellbytes))
                         {
                             ri.BResult = true;

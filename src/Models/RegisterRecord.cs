@@ -269,9 +269,8 @@ namespace RalraRex.Models
         }
         public byte[] PrepareCommandGetValue(byte modbusAdd)
         {
-            byte[] outputpacket = TXPacketUtil.GetBytes_ReadModBusRegisters(modbusAdd,
+            return TXPacketUtil.GetBytes_ReadModBusRegisters(modbusAdd,
                 RegAddress, (UInt16)GetRegisterCountToRead());
-            return outputpacket;
         }
 
         public async Task<SmResult> ReadValueFromDevice(SMDevice smdev, CancellationToken ct)
@@ -288,8 +287,7 @@ namespace RalraRex.Models
 
         public byte[] PrepareCommandWriteValue(byte modbusAdd, byte[] bytesNewVal)
         {
-            byte[] outpacket = TXPacketUtil.GetBytes_WriteMultipleModbusRegisters(modbusAdd, RegAddress, bytesNewVal);
-            return outpacket;
+            return TXPacketUtil.GetBytes_WriteMultipleModbusRegisters(modbusAdd, RegAddress, bytesNewVal);
         }
 
         public async Task<SmResult> WriteValueToDevice(SMDevice smdev, string strValue, bool bIsHexFormatString, CancellationToken ct)

@@ -98,7 +98,7 @@ namespace RalraRex.Views
 
         async void BttnRunMotor_Clicked(object sender, EventArgs e)
         {
-            if (SMDevice.LastConnectedDevice.ModbusAddress == (byte)0)
+            if (SMDevice.LastConnectedDevice.ModbusAddress == 0)
             {
                 DisplayAlertMainThread("Valid MODBUS address not provided by Voltrix Device. Aborting");
                 return;
@@ -119,7 +119,7 @@ namespace RalraRex.Views
 
         async Task GotoRegsScreen()
         {
-            if (SMDevice.LastConnectedDevice.ModbusAddress == (byte)0)
+            if (SMDevice.LastConnectedDevice.ModbusAddress == 0)
             {
                 DisplayAlertMainThread("Valid MODBUS address not provided by Voltrix Device. Aborting");
                 return;

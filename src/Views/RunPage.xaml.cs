@@ -37,7 +37,7 @@ namespace RalraRex.Views
 		{
 			InitializeComponent();
 			swStart.Toggled += SwStart_Toggled;
-			swRevDirection.Toggled += SwRevDirection_Toggled; ;
+			swRevDirection.Toggled += SwRevDirection_Toggled;
 			sliderSpeed.ValueChanged += SliderSpeed_ValueChanged;
 
 			Title = "Running " + SMDevice.LastConnectedDevice.Description;
@@ -78,7 +78,7 @@ namespace RalraRex.Views
 		{
 			try
 			{
-				var o = await OnBackButtonPressed();
+				await OnBackButtonPressed();
 			}
 			catch(Exception e)
 			{

@@ -63,7 +63,7 @@ namespace RalraRex.Views
         protected override void OnAppearing()
         {
             BLECommService.Instance.OnDeviceEvent += UpdateDevicesOnGrid;
-            BLECommService.Instance.UpdateConnectionStatusEvent += StateChanged; ;
+            BLECommService.Instance.UpdateConnectionStatusEvent += StateChanged;
             if (Device.RuntimePlatform == Device.Android)
             {
                 AskPermission();
