@@ -254,14 +254,14 @@ namespace RalraRex.Views
 					double val = r.GetValueByDouble(bytesRegs, false);
 					switch (i)
 					{
-						// Register 202: SupplySpeed
+						// Register 202: REG_MOTOR_SPEED
 						// This register is for reading the speed rpm value for the motor.
 						case 0: // speed
 							val = (val / 256.0) * 60.0;
 							lblsForRegisters[0].Text = val.ToString("n0");
 							break;
 
-						//Register 203: SupplyTnm
+						//Register 203: REG_MOTOR_TORQUE
 						//This register is for reading the torque for the motor.
 						case 1: // Torque/tnm
 							val = val / 1000.0;
@@ -269,7 +269,7 @@ namespace RalraRex.Views
 							lblsForRegisters[1].Text = val.ToString("n2");
 							break;
 
-						//Register 100: SupplyBUS
+						//Register 100: REG_SUPPLY
 						//This register is for reading the supply voltage for the motor.
 						case 2: // Bus volt
 							val = val / 100.0;
