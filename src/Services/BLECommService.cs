@@ -139,9 +139,7 @@ namespace RalraRex.Services
                             var manufacturerRecord = result.Device.AdvertisementRecords.Where(x => x.Type == Plugin.BLE.Abstractions.AdvertisementRecordType.ManufacturerSpecificData)?.FirstOrDefault();
                             byte[] customManufacturer = manufacturerRecord?.Data;
 
-                            Plugin.BLE.Abstractions.Contracts.IDevice bleAdpDevice = result.Device;
-
-                            var commble = new CommBLE(bleAdpDevice.Id, bleAdpDevice);
+                            var commble = new CommBLE(result.Device.Id, result.Device);
 
                             var newSMDevice = new SMDevice(result.Device.Name, customManufacturer, commble);
 
