@@ -46,9 +46,9 @@ namespace RalraRex.Models
         {
             EmptyConcurrentQueue(ref m_ListValidFrames);
             ResultIndex ri = new ResultIndex();
-            long ts = Environment.TickCount;
+            int ts = Environment.TickCount;
             //Wait till timeout
-            while (Environment.TickCount < (timems + ts))
+            while (Environment.TickCount - ts < timems)
             {
                 ri = SearchForMsgType(resp, m_ListValidFrames);
                 if (ri.BResult)

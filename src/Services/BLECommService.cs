@@ -102,7 +102,7 @@ namespace RalraRex.Services
         {
             if (AutoRestartScan)
             {
-                await CrossBluetoothLE.Current.Adapter.StartScanningForDevicesAsync(ctScanning);
+                await CrossBluetoothLE.Current.Adapter.StartScanningForDevicesAsync(new Guid[] { CommBLE.ServiceGUID }, ctScanning);
             }
         }
 
