@@ -42,6 +42,7 @@ namespace RalraRex.Views
                 base.OnAppearing();
                 if (String.IsNullOrEmpty(lblDevicFWRev.Text))
                 {
+                    bCompletedFetch = false;
                     if (await SMDevice.LastConnectedDevice.CommComtext.Connect())
                     {
                         lblConnStatus.Text = "Connection Established";

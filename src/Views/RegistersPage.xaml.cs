@@ -44,8 +44,7 @@ namespace RalraRex.Views
 
                 base.OnAppearing();
 
-                m_TaskUpdateRegs = new Task(FuncThreadReadWriteRegs, ct, TaskCreationOptions.LongRunning | TaskCreationOptions.HideScheduler);
-                m_TaskUpdateRegs.Start();
+                m_TaskUpdateRegs = Task.Factory.StartNew(FuncThreadReadWriteRegs, ct, ct, TaskCreationOptions.LongRunning | TaskCreationOptions.HideScheduler, TaskScheduler.Default).Unwrap();
             }
             catch (Exception) { return; }
         }
@@ -65,8 +64,9 @@ namespace RalraRex.Views
             return true;
         }
 
-        async void FuncThreadReadWriteRegs()
+        async Task FuncThreadReadWriteRegs(object token)
         {
+            CancellationToken ct = (CancellationToken)token;
             bool bRet = false;
 
             try

@@ -64,8 +64,7 @@ namespace RalraRex.Views
 			}
 			try
 			{
-				m_TaskRunMotor = new Task(FuncThreadRunMotor, ct, TaskCreationOptions.LongRunning);
-				m_TaskRunMotor.Start();
+				m_TaskRunMotor = Task.Factory.StartNew(FuncThreadRunMotor, ct, ct, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 
 			}
 			catch (Exception ex)
@@ -156,8 +155,9 @@ namespace RalraRex.Views
 		/// Will first write any requested values, and read register values incrementally if there are no requests.
 		/// Goes over each register in the added list - so the more registers read, the longer it takes to get new values for register reaside.  
 		/// </summary>
-		async void FuncThreadRunMotor()
+		async Task FuncThreadRunMotor(object token)
 		{
+			CancellationToken ct = (CancellationToken)token;
 			int i = 0;
 
 			bool bConn = false;
@@ -236,7 +236,9 @@ namespace RalraRex.Views
 				}
 				catch (Exception e)
 				{
-
+					// Go on with the next register after the pause a completed request takes
+					i = (i + 1) % registerNumsRd.Length;
+					Thread.Sleep(1);
 				}
 			}
 

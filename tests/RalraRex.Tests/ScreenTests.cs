@@ -86,6 +86,10 @@ namespace RalraRex.Tests
             Until(() => Current(app) is DeviceInfoPage page && Field<Label>(page, "lblConnStatus").Text == "Connection Failed");
             Assert.Contains("ALERT Error in connecting to device: Could not connect to device", Printed.Substring(mark));
             Motor("SM-FAR").InRange = true;
+            var failed = Current(app);
+            // the page shows again with no firmware revision and fetches it anew: Go Back waits for that fetch
+            Assert.Same(failed, OnMain(() => { failed.SendAppearing(); Field<Button>(failed, "bttnDeviceGoBack").SendClicked(); return Current(app); }));
+            Until(() => Current(app) is ScanResultPage);
             GoBack(app);
 
             var info = Open(app, "SM-ZERO");
@@ -115,6 +119,7 @@ namespace RalraRex.Tests
             Until(() => Rows(grid).Contains("2 | REG_VER_FIRMWARE | uns16 | 259 | 0103")
                 && Rows(grid).Contains("10 | REG_MODEL_NAME | string | TESTMODEL | ")
                 && Rows(grid).Contains("100 | REG_SUPPLY | uns16 | 2400 | 0960"));
+            LeavesAndComesBack(Current(app), "m_TaskUpdateRegs");
 
             Enter(3, "1234");
             Until(() => Register("SM-TEST-1", 400) == 1234 && Rows(grid).Contains("400 | REG_MODE | uns16 | 1234 | 04D2"));
@@ -137,6 +142,7 @@ namespace RalraRex.Tests
             var page = Current(app);
             Until(() => Field<Label>(page, "lblSpeed").Text == "240" && Field<Label>(page, "lblTorque").Text == "0.15"
                 && Field<Label>(page, "lblSupplyVoltage").Text == "24.0");
+            LeavesAndComesBack(page, "m_TaskRunMotor");
 
             OnMain(() => Field<Switch>(page, "swStart").IsToggled = true);
             Until(() => Register("SM-TEST-2", 400) == 33);
@@ -150,6 +156,15 @@ namespace RalraRex.Tests
             Until(() => Register("SM-TEST-2", 450) == 0 && Register("SM-TEST-2", 451) == 1000);
 
             GoBack(app);
+        }
+
+        /// <summary>The page's loop runs while it is shown, and ends when the page goes away and comes back before the loop looks.</summary>
+        static void LeavesAndComesBack(Page page, string loopTask)
+        {
+            var loop = Field<Task>(page, loopTask);
+            Assert.False(loop.IsCompleted);
+            OnMain(() => { page.SendDisappearing(); page.SendAppearing(); });
+            Until(() => loop.IsCompleted);
         }
     }
 }
