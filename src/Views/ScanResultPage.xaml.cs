@@ -15,6 +15,8 @@ namespace RalraRex.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ScanResultPage : ContentPage
     {
+        System.Threading.Timer _timer;
+
         public ScanResultPage()
         {
             InitializeComponent();
@@ -40,7 +42,6 @@ namespace RalraRex.Views
 
         private void CheckPermissionStatusRepeatedly()
         {
-            System.Threading.Timer _timer = null;
             System.Threading.TimerCallback timerDelegate = new System.Threading.TimerCallback(async (b) =>
             {
                 var status = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Location);
@@ -77,6 +78,7 @@ namespace RalraRex.Views
         {
             BLECommService.Instance.OnDeviceEvent -= UpdateDevicesOnGrid;
             BLECommService.Instance.UpdateConnectionStatusEvent -= StateChanged;
+            _timer?.Dispose();
         }
 
         private async void Turn_BT_ON_StartScanning()
@@ -91,8 +93,9 @@ namespace RalraRex.Views
                 ClearDevicesInGrid();
                 await BLECommService.Instance.StartScanning();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                await DisplayAlert("Error", "Could not start scanning for devices: " + e.Message, "OK");
             }
         }
 

@@ -73,6 +73,10 @@ namespace RalraRex.Tests
 
             OnMain(Field<Button>(page, "bttnDeviceGoBack").SendClicked);
             Until(() => Current(app) is ScanResultPage);
+            Open(app, "SM-TEST-1"); // within a second of the list showing again
+            Thread.Sleep(1200); // the list's permission check, gone with it, scans no more and keeps the motor connected
+            Assert.Contains(CrossBluetoothLE.Current.Adapter.ConnectedDevices, d => d.Name == "SM-TEST-1");
+            GoBack(app);
         }
 
         [Fact]
